@@ -145,7 +145,7 @@ public class Network : MonoBehaviour
         instance = this;
         packets = new NetPacketProcessor();
         eventListener = new EventBasedNetListener();
-        netManager = new NetManager(eventListener);
+        netManager = new NetManager(eventListener) {EnableStatistics = true};
 
         packets.RegisterNestedType(
             (writer, vector) => NetworkUtils.Put(writer, vector),
@@ -280,10 +280,10 @@ public class Network : MonoBehaviour
 
         eventListener.PeerConnectedEvent += peer =>
         {
-            Debug.Log("Peer connected: " + peer.EndPoint);
+            Debug.Log("Peer connected: " + peer);
             if (mode == NetworkMode.Server)
             {
-                var playerId = serverPlayerIdCounter++;
+                var playerId = ++serverPlayerIdCounter;
                 packets.Send(peer,
                     new ConnectInfo {playerId = playerId},
                     DeliveryMethod.ReliableOrdered);
@@ -332,15 +332,15 @@ public class Network : MonoBehaviour
             }
         };
 
-        eventListener.NetworkReceiveEvent += (fromPeer, dataReader, deliveryMethod) =>
+        eventListener.NetworkReceiveEvent += (fromPeer, dataReader, channel, deliveryMethod) =>
         {
             if (mode == NetworkMode.Server)
             {
-                foreach (NetPeer peer in netManager.ConnectedPeerList)
+                foreach (NetPeer peer in netManager)
                 {
                     if (peer != fromPeer)
                     {
-                        peer.Send(dataReader.RawData, deliveryMethod);
+                        peer.Send(dataReader.RawData, dataReader.UserDataOffset, dataReader.UserDataSize, deliveryMethod);
                     }
                 }
             }
@@ -439,7 +439,7 @@ public class Network : MonoBehaviour
                 return;
             }
 
-            Debug.Log("Hello from peer: " + peer.EndPoint.Address + ":" + peer.EndPoint.Port);
+            Debug.Log("Hello from peer: " + peer.Address + ":" + peer.Port);
             scene.SendOwnedToPeer(peer);
 
             Send(new HelloPacketAck {playerId = playerId, targetPlayer = packet.playerId}
@@ -484,7 +484,7 @@ public class Network : MonoBehaviour
             yield break;
         }
 
-        if(netManager.GetPeersCount(ConnectionState.Outcoming) > 0 || netManager.GetPeersCount(ConnectionState.Incoming) > 0)
+        if(netManager.GetPeersCount(ConnectionState.Outgoing) > 0)
         {
             yield break;
         }
@@ -596,7 +596,7 @@ public class Network : MonoBehaviour
         }
 
         return Scene.Instantiate(playerId, PlayerPrefabId, position ?? Scene.GetPlayerSpawnPosition(playerId), rotation ?? Quaternion.identity, null, 0,
-            serialize: serialize);
+            serializeParameters: serialize);
     }
 
     public static string DebugText()
@@ -611,7 +611,7 @@ public class Network : MonoBehaviour
                    "\nPeers connected: " + instance.netManager.ConnectedPeerList.Count + "\n";
         foreach (var peer in instance.netManager.ConnectedPeerList)
         {
-            text += peer.EndPoint.Address + " --- Ping: " + peer.Ping;
+            text += peer.Address + " --- Ping: " + peer.Ping;
         }
 
         return text;
@@ -632,8 +632,8 @@ public class Network : MonoBehaviour
         }
     }
 
-    private ulong bytesInPrev;
-    private ulong bytesOutPrev;
+    private long bytesInPrev;
+    private long bytesOutPrev;
     private float bytesIn;
     private float bytesOut;
     private float statsTimer;

@@ -709,7 +709,7 @@ public partial class NetworkScene : MonoBehaviour {
 
                 if (dataLength == netDataWriter.Length) {
                     //Remove last 4 bytes (id) because nothing was written for this component
-                    netDataWriter.Length -= 4;
+                    netDataWriter.SetPosition(netDataWriter.Length - 4);
                 } else if (channel == DeliveryMethod.Unreliable && netDataWriter.Length + componentDataWriter.Length + 4 >= 506) {
                     Debug.Log("Update packet too big, can't send everything...");
                     break;
