@@ -336,7 +336,7 @@ public class Network : MonoBehaviour
         {
             if (mode == NetworkMode.Server)
             {
-                foreach (NetPeer peer in netManager)
+                foreach (NetPeer peer in netManager.ConnectedPeerList)
                 {
                     if (peer != fromPeer)
                     {

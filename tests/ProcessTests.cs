@@ -9,14 +9,14 @@ using LiteNetLib.Utils;
 using Xunit;
 
 // A program of this project run as its README says, fed commands on its input, its output read
-public sealed class Program_ : IDisposable
+public sealed class RunningProgram : IDisposable
 {
     private static readonly string Output = Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "../../.."), AppContext.BaseDirectory);
     private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     private readonly Process process;
     private readonly List<string> lines = new List<string>();
 
-    public Program_(string project, string dll, params string[] args)
+    public RunningProgram(string project, string dll, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") {RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true};
         start.ArgumentList.Add(Path.Combine(Root, project, Output, dll));
@@ -29,9 +29,9 @@ public sealed class Program_ : IDisposable
         process.BeginOutputReadLine();
     }
 
-    public static Program_ Relay(int port) => new Program_("stubs/RelayServer", "RelayServer.dll", port.ToString());
+    public static RunningProgram Relay(int port) => new RunningProgram("stubs/RelayServer", "RelayServer.dll", port.ToString());
 
-    public static Program_ Example(params string[] args) => new Program_("example", "Example.dll", args);
+    public static RunningProgram Example(params string[] args) => new RunningProgram("example", "Example.dll", args);
 
     public bool Exited => process.WaitForExit(15000);
 
@@ -87,17 +87,17 @@ public sealed class Program_ : IDisposable
 public class ProcessTests
 {
     // Relay server (stand-in) and two clients, the first spawned and moved before the second joins
-    private static (Program_ relay, Program_ a, Program_ b) Session(int port)
+    private static (RunningProgram relay, RunningProgram a, RunningProgram b) Session(int port)
     {
-        var relay = Program_.Relay(port);
+        var relay = RunningProgram.Relay(port);
         relay.WaitFor("listening");
-        var a = Program_.Example("client", "localhost:" + port);
+        var a = RunningProgram.Example("client", "localhost:" + port);
         a.WaitFor("Peer connected");
         a.Type("find 1 4 1");
         a.WaitFor("OnConnectedToSession player 1 players 1");
         a.Type("spawn");
         a.Type("move 1 2 3");
-        var b = Program_.Example("client", "localhost:" + port);
+        var b = RunningProgram.Example("client", "localhost:" + port);
         b.WaitFor("Peer connected");
         b.Type("find 1 4 1");
         b.WaitFor("Got hello packet ack from: 1");
@@ -107,7 +107,7 @@ public class ProcessTests
     [Fact]
     public void NetworkServer_GivesIdsFromOneAndForwardsOnlyUserData()
     {
-        using var server = Program_.Example("server");
+        using var server = RunningProgram.Example("server");
         server.WaitFor("Activate");
         var processor = new NetPacketProcessor();
         var ids = new List<byte>();
@@ -143,10 +143,10 @@ public class ProcessTests
     [Fact]
     public void NetworkServer_RelaysTwoClientsMoves()
     {
-        using var server = Program_.Example("server");
+        using var server = RunningProgram.Example("server");
         server.WaitFor("Activate");
-        using var a = Program_.Example("client", "localhost:8900");
-        using var b = Program_.Example("client", "localhost:8900");
+        using var a = RunningProgram.Example("client", "localhost:8900");
+        using var b = RunningProgram.Example("client", "localhost:8900");
         a.WaitFor("OnConnectedToSession");
         b.WaitFor("OnConnectedToSession");
         a.Type("spawn");
@@ -159,7 +159,7 @@ public class ProcessTests
     [Fact]
     public void Client_ReportsBadAddress_ReconnectsAfterDrop_QuitsInBatchMode()
     {
-        using (var bad = Program_.Example("client", "nowhere"))
+        using (var bad = RunningProgram.Example("client", "nowhere"))
         {
             bad.WaitFor("Could not parse relay server address: nowhere");
         }
@@ -175,7 +175,7 @@ public class ProcessTests
             a.WaitFor("Peer connected", seen);
             a.WaitFor("ConnectionStatusChanged Connected", seen);
 
-            using var batch = Program_.Example("client", "localhost:8911", "-batchmode");
+            using var batch = RunningProgram.Example("client", "localhost:8911", "-batchmode");
             batch.WaitFor("Peer connected");
             batch.Type("drop");
             Assert.True(batch.Exited);
