@@ -129,10 +129,12 @@ public class ProcessTests
         var writer = new NetDataWriter();
         writer.Put(0UL);
         writer.Put("hello");
+        bool sent = false;
         for (var clock = Stopwatch.StartNew(); received.Count == 0 && clock.ElapsedMilliseconds < 10000; Thread.Sleep(20))
         {
             foreach (var client in clients) client.PollEvents();
-            if (ids.Count == 2 && clock.ElapsedMilliseconds % 500 < 20) clients[0].FirstPeer.Send(writer, DeliveryMethod.ReliableOrdered);
+            if (ids.Count == 2 && !sent) clients[0].FirstPeer.Send(writer, DeliveryMethod.ReliableOrdered);
+            sent = ids.Count == 2;
         }
 
         foreach (var client in clients) client.Stop();

@@ -21,18 +21,17 @@ namespace UnityEngine
             stepping = true;
             Time.Advance();
             var behaviours = GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToArray();
-            foreach (var message in new[] {"Coroutines", "Update", "LateUpdate"})
+            bool Live(MonoBehaviour behaviour) => !behaviour.destroyed && behaviour.gameObject.activeInHierarchy;
+            foreach (var behaviour in behaviours.Where(Live))
             {
-                foreach (var behaviour in behaviours.Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
+                behaviour.RunCoroutines();
+            }
+
+            foreach (var message in new[] {"Update", "LateUpdate"})
+            {
+                foreach (var behaviour in behaviours.Where(Live))
                 {
-                    if (message == "Coroutines")
-                    {
-                        behaviour.RunCoroutines();
-                    }
-                    else
-                    {
-                        behaviour.Call(message);
-                    }
+                    behaviour.Call(message);
                 }
             }
 
