@@ -20,7 +20,7 @@ namespace UnityEngine
 
             stepping = true;
             Time.Advance();
-            var behaviours = GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToArray();
+            var behaviours = Object.FindObjectsOfType<MonoBehaviour>();
             bool Live(MonoBehaviour behaviour) => !behaviour.destroyed && behaviour.gameObject.activeInHierarchy;
             foreach (var behaviour in behaviours.Where(Live))
             {
