@@ -668,14 +668,17 @@ public partial class NetworkScene : MonoBehaviour {
         foreach(var createObject in createdObjects) {
             //Generate data component data
             netDataWriter.Reset();
+            bool missing = false;
             foreach(var id in createObject.componentIds) {
                 if(!componentsById.TryGetValue(id, out NetworkComponent networkComponent)) {
                     Debug.LogError("Owned network component " + id + " not found");
-                    return;
+                    missing = true;
+                    break;
                 }
                 
                 networkComponent.SerializeCreate(netDataWriter);
             }
+            if(missing) continue;
 
             createObject.data = netDataWriter.CopyData();
 
@@ -710,7 +713,7 @@ public partial class NetworkScene : MonoBehaviour {
                 if (dataLength == netDataWriter.Length) {
                     //Remove last 4 bytes (id) because nothing was written for this component
                     netDataWriter.SetPosition(netDataWriter.Length - 4);
-                } else if (channel == DeliveryMethod.Unreliable && netDataWriter.Length + componentDataWriter.Length + 4 >= 506) {
+                } else if (channel == DeliveryMethod.Unreliable && netDataWriter.Length + 4 >= 506) {
                     Debug.Log("Update packet too big, can't send everything...");
                     break;
                 }

@@ -225,6 +225,15 @@ public class ProcessTests
 
             b.Type("race 1 3");
             b.WaitFor("RankUpdatePacket 2");
+
+            // A newcomer still gets the owner's later objects when an earlier one was destroyed by another player
+            b.Type("create");
+            a.Until("status", "PositionSync 33554437 (2)    Box(Clone)");
+            a.Type("destroy 33554435");
+            using var c = RunningProgram.Example("client", "localhost:8913");
+            c.WaitFor("Peer connected");
+            c.Type("find 1 4 1");
+            c.Until("status", "PositionSync 33554437 (2)    Box(Clone)");
         }
     }
 
