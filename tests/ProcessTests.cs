@@ -86,20 +86,25 @@ public sealed class RunningProgram : IDisposable
 
 public class ProcessTests
 {
+    // A client of the relay on that port, looking for the session
+    private static RunningProgram Joining(int port)
+    {
+        var client = RunningProgram.Example("client", "localhost:" + port);
+        client.WaitFor("Peer connected");
+        client.Type("find 1 4 1");
+        return client;
+    }
+
     // Relay server (stand-in) and two clients, the first spawned and moved before the second joins
     private static (RunningProgram relay, RunningProgram a, RunningProgram b) Session(int port)
     {
         var relay = RunningProgram.Relay(port);
         relay.WaitFor("listening");
-        var a = RunningProgram.Example("client", "localhost:" + port);
-        a.WaitFor("Peer connected");
-        a.Type("find 1 4 1");
+        var a = Joining(port);
         a.WaitFor("OnConnectedToSession player 1 players 1");
         a.Type("spawn");
         a.Type("move 1 2 3");
-        var b = RunningProgram.Example("client", "localhost:" + port);
-        b.WaitFor("Peer connected");
-        b.Type("find 1 4 1");
+        var b = Joining(port);
         b.WaitFor("Got hello packet ack from: 1");
         return (relay, a, b);
     }
@@ -230,9 +235,7 @@ public class ProcessTests
             b.Type("create");
             a.Until("status", "PositionSync 33554437 (2)    Box(Clone)");
             a.Type("destroy 33554435");
-            using var c = RunningProgram.Example("client", "localhost:8913");
-            c.WaitFor("Peer connected");
-            c.Type("find 1 4 1");
+            using var c = Joining(8913);
             c.Until("status", "PositionSync 33554437 (2)    Box(Clone)");
         }
     }
