@@ -186,10 +186,10 @@ public class Network : MonoBehaviour
 
     public static void ConnectToServer(string address)
     {
-        instance?.InitializeRelayBrainHurts(address);
+        instance?.InitializeRelay(address);
     }
 
-    public void InitializeRelayBrainHurts(string address)
+    public void InitializeRelay(string address)
     {
         string[] split = address.Split(':');
         if (split.Length != 2)
