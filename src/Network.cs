@@ -255,7 +255,7 @@ public class Network : MonoBehaviour
             // Assign an unique ID initially for game specific arbitration purpose, should be replaced later with session player ID
             if (playerId == 0)
             {
-                playerId = (byte) (1 + (DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds % 254));
+                playerId = (byte) (1 + (DateTime.UtcNow.Subtract(UnixEpoch).TotalSeconds % 254));
             }
         }
 
