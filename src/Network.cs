@@ -663,8 +663,8 @@ public class Network : MonoBehaviour
         statsTimer += UnityEngine.Time.deltaTime;
         if (statsTimer > 1.0f)
         {
-            bytesIn = (float) (netManager.Statistics.BytesReceived - bytesInPrev) / statsTimer;
-            bytesOut = (float) (netManager.Statistics.BytesSent - bytesOutPrev) / statsTimer;
+            bytesIn = (netManager.Statistics.BytesReceived - bytesInPrev) / statsTimer;
+            bytesOut = (netManager.Statistics.BytesSent - bytesOutPrev) / statsTimer;
             bytesInPrev = netManager.Statistics.BytesReceived;
             bytesOutPrev = netManager.Statistics.BytesSent;
             statsTimer = 0.0f;
@@ -717,8 +717,7 @@ public class Network : MonoBehaviour
             {
                 foreach (var packetDelegate in handlers)
                 {
-                    DeliveryMethod method = instance.currentPacketDeliveryMethod;
-                    packetDelegate(packet, method);
+                    packetDelegate(packet, instance.currentPacketDeliveryMethod);
                 }
             }
         }, () => new T());

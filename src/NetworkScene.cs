@@ -553,7 +553,7 @@ public partial class NetworkScene : MonoBehaviour {
             owner = owner,
             parentId = parent != null ? parent.id : -1,
             prefab = prefabId,
-            componentIds = components.Select(c => (int)c.id).ToArray(),
+            componentIds = components.Select(c => c.id).ToArray(),
             position = position,
             rotation = rotation,
             data = componentDataWriter.CopyData(),
