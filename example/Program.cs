@@ -111,7 +111,7 @@ public static class Program
                 created = scene.Instantiate((byte) Arg(1, Network.playerId), gamePrefab, new Vector3(5, 0, 5), Quaternion.identity, null, (byte) NetworkScene.GameObjectFlag.Transferrable);
                 break;
             case "destroy":
-                scene.DestroyNetworkObject(words.Length > 1 ? Object.FindObjectsOfType<PositionSync>().First(sync => sync.id == Arg(1, 0)).gameObject : created);
+                scene.DestroyNetworkObject(words.Length > 1 ? scene.GetNetworkComponentById(Arg(1, 0)).gameObject : created);
                 break;
             case "bot":
                 Network.AddLocalBot((byte) Arg(1, 100));
